@@ -28,7 +28,7 @@ namespace Legacy
             }, true);
             new Terminal.ConsoleCommand("legacy_reroll", "", delegate (Terminal.ConsoleEventArgs args)
             {
-                string args2 = string.Join(" ", new ArraySegment<string>(args.Args, 1, args.Args.Length - 1));
+                string args2 = string.Join(" ", (IEnumerable<string>)new ArraySegment<string>(args.Args, 1, args.Args.Length - 1));
                 ZRoutedRpc.instance.InvokeRoutedRPC("LegacyReroll", args2);
             }, true);
         }

@@ -1,8 +1,10 @@
+using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using BepInEx.Configuration;
 using HarmonyLib;
 using JetBrains.Annotations;
-using UnityEngine.Rendering;
+using UnityEngine;
 // ReSharper disable InconsistentNaming
 namespace ServerSync
 {
@@ -39,6 +41,18 @@ namespace ServerSync
 	}
 
 	[PublicAPI]
+	internal abstract class CustomSyncedValueBase
+	{
+		public object LocalBaseValue;
+		public object BoxedValue;
+		protected bool localIsOwner = true;
+
+		protected CustomSyncedValueBase(ConfigSync configSync, string identifier, Type type, int priority)
+		{
+		}
+	}
+
+	[PublicAPI]
 	internal sealed class CustomSyncedValue<T> : CustomSyncedValueBase
 	{
 		public T Value { get => (T)BoxedValue; set => BoxedValue = value; }
@@ -49,6 +63,108 @@ namespace ServerSync
 		{
 			if (localIsOwner) Value = value;
 			else this.LocalBaseValue = value;
+		}
+	}
+
+	[PublicAPI]
+	internal class ConfigSync
+	{
+		public static readonly List<ConfigSync> configSyncs = new();
+
+		public readonly string Name;
+		public string DisplayName;
+		public string CurrentVersion;
+		public string MinimumRequiredVersion;
+
+		private readonly List<OwnConfigEntryBase> allConfigs = new();
+		private ConfigEntryBase lockedConfig;
+
+		public ConfigSync(string name)
+		{
+			Name = name;
+			configSyncs.Add(this);
+		}
+
+		public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
+		{
+			SyncedConfigEntry<T> syncedEntry = new(configEntry);
+			allConfigs.Add(syncedEntry);
+			return syncedEntry;
+		}
+
+		public void AddLockingConfigEntry<T>(ConfigEntry<T> lockingConfig) where T : IConvertible => lockedConfig = lockingConfig;
+
+		private ZPackage ConfigsToPackage()
+		{
+			ZPackage package = new();
+			package.Write(CurrentVersion);
+			package.Write(MinimumRequiredVersion);
+			package.Write(lockedConfig != null && Convert.ToBoolean(lockedConfig.BoxedValue));
+			List<OwnConfigEntryBase> synced = allConfigs.FindAll(config => config.SynchronizedConfig);
+			package.Write(synced.Count);
+			foreach (OwnConfigEntryBase config in synced)
+			{
+				package.Write(config.BaseConfig.Section);
+				package.Write(config.BaseConfig.Key);
+				package.Write(config.BaseConfig.GetSerializedValue());
+			}
+			return package;
+		}
+
+		private void RPC_FromServerConfig(long sender, ZPackage package)
+		{
+			string serverVersion = package.ReadString();
+			string serverMinimumVersion = package.ReadString();
+			if (new Version(serverVersion) < new Version(MinimumRequiredVersion) || new Version(CurrentVersion) < new Version(serverMinimumVersion))
+			{
+				Debug.LogError($"{DisplayName}: the server has version {serverVersion} and requires {serverMinimumVersion}; this client has {CurrentVersion} and requires {MinimumRequiredVersion}. The server's config is not taken.");
+				return;
+			}
+			if (!package.ReadBool())
+			{
+				return;
+			}
+			for (int count = package.ReadInt(); count > 0; --count)
+			{
+				string section = package.ReadString();
+				string key = package.ReadString();
+				string value = package.ReadString();
+				if (allConfigs.Find(config => config.BaseConfig.Section == section && config.BaseConfig.Key == key) is { } config)
+				{
+					config.LocalBaseValue ??= config.BaseConfig.BoxedValue;
+					config.BaseConfig.SetSerializedValue(value);
+				}
+			}
+		}
+
+		[HarmonyPatch(typeof(ZNet), "Awake")]
+		private static class RegisterRPCPatch
+		{
+			[UsedImplicitly]
+			private static void Postfix()
+			{
+				foreach (ConfigSync configSync in configSyncs)
+				{
+					ZRoutedRpc.instance.Register<ZPackage>(configSync.Name, configSync.RPC_FromServerConfig);
+				}
+			}
+		}
+
+		[HarmonyPatch(typeof(ZNet), "AddPeer")]
+		private static class SendConfigsToPeerPatch
+		{
+			[UsedImplicitly]
+			private static void Postfix(ZNet __instance, ZNetPeer peer)
+			{
+				if (!__instance.IsServer())
+				{
+					return;
+				}
+				foreach (ConfigSync configSync in configSyncs)
+				{
+					ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, configSync.Name, configSync.ConfigsToPackage());
+				}
+			}
 		}
 	}
 
