@@ -45,7 +45,7 @@ namespace Legacy
 
         public static PlayerLegacy FilterLegacy(PlayerLegacy legacy)
         {
-            var matLegacy = legacy.GetItems();
+            var matLegacy = new PlayerLegacy(legacy).GetItems();
             var filteredLegacy = new List<Tuple<string, ItemDrop.ItemData.ItemType, ItemDrop.ItemData>>();
 
             ShuffleClass.Shuffle(matLegacy, false);

@@ -61,6 +61,7 @@ namespace Legacy
                 ZNet.instance.RemotePrint(peer.m_rpc, "You are not admin");
                 return;
             }
+            LegacyStatus.RefreshLegacyFiles();
             List<PlayerLegacy> list = new List<PlayerLegacy>();
             list.AddRange(LegacyStatus.s_legacyStatus.Values.Where((LegacyStatus ls) => !ls.m_chestSpawned).Select((LegacyStatus ls) => ls.m_legacy));
             LegacyChestSpawner.PlaceAll(list);
@@ -76,7 +77,7 @@ namespace Legacy
                 return;
             }
             if (!LegacyStatus.s_legacyStatus.ContainsKey(identifier)) {
-                ZNet.instance.RemotePrint(peer.m_rpc, "Could not find Legacy entry for " + identifier);
+                ZNet.instance.RemotePrint(peer?.m_rpc, "Could not find Legacy entry for " + identifier);
                 return;
             }
             List<ZDO> list = LegacyChest.s_legacyChests.ConvertAll((ZDOID zdoid) => ZDOMan.instance.GetZDO(zdoid));
