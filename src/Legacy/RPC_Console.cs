@@ -116,7 +116,7 @@ namespace Legacy
                 Debug.LogError("LEGACY :: ERROR, Chest Open notification for unknown chest, identifier " + identifier);
                 return;
             }
-            LegacyStatus.s_legacyStatus[identifier].m_chestOpened = true;
+            LegacyStatus.NotifyChestOpen(LegacyStatus.s_legacyStatus[identifier].m_legacy);
         }
 
         public static void RPC_RequestLegacyChestList(long sender) {
