@@ -255,6 +255,8 @@ namespace Legacy
 
         private Harmony _harmony;
 
+        private FileSystemWatcher _watcher;
+
         public ConfigEntry<T> SyncedConfig<T>(string group, string name, T defaultVal, string desc)
         {
             ConfigEntry<T> config = Config.Bind(group, name, defaultVal, new ConfigDescription(desc));
@@ -290,6 +292,7 @@ namespace Legacy
             fileSystemWatcher.Changed += ReadConfigValues;
             fileSystemWatcher.Created += ReadConfigValues;
             fileSystemWatcher.Renamed += ReadConfigValues;
+            _watcher = fileSystemWatcher;
         }
 
         private void ReadConfigValues(object sender, FileSystemEventArgs e)

@@ -76,7 +76,7 @@ namespace ServerSync
 		public string CurrentVersion;
 		public string MinimumRequiredVersion;
 
-		private readonly List<OwnConfigEntryBase> allConfigs = new();
+		public readonly List<OwnConfigEntryBase> allConfigs = new();
 		private ConfigEntryBase lockedConfig;
 
 		public ConfigSync(string name)
