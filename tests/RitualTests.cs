@@ -6,6 +6,8 @@ using Xunit;
 
 public class RitualTests : WorldTest
 {
+    private static readonly string[] Stored = { "Wood 20", "SwordIron 1", "Coins 50", "TrophyDeer 2" };
+
     [Fact]
     public void RitualCommandStoresLegacyAndStripsPlayerOnce()
     {
@@ -16,7 +18,7 @@ public class RitualTests : WorldTest
         Assert.Contains(LegacyRitual.legacyMessage, Output(() => Program.RunCommand("legacy_test_ritual")));
         Assert.Empty(Player.m_localPlayer.m_inventory.m_inventory);
         var legacy = LegacyStorage.Load("ritual");
-        Assert.Equal(new[] { "Wood 20", "SwordIron 1", "Coins 50", "TrophyDeer 2" }, legacy.GetItems().Select(i => $"{i.Item1} {i.Item3.m_stack}"));
+        Assert.Equal(Stored, legacy.GetItems().Select(i => $"{i.Item1} {i.Item3.m_stack}"));
         Assert.Equal(("Astrid", ItemDrop.ItemData.ItemType.OneHandedWeapon, "Bjorn", "fire"),
             (legacy.GetAncestorName(), legacy.GetItems()[1].Item2, legacy.GetItems()[1].Item3.m_crafterName, legacy.GetItems()[1].Item3.m_customData["rune"]));
         Player.m_localPlayer.m_inventory.AddItem("Wood", 5, 100f, new Vector2i(0, 0), false, 1, 0, 0, "", new(), 0, false);
@@ -59,6 +61,6 @@ public class RitualTests : WorldTest
         var inventory = new Inventory(8, 4);
         inventory.AddItem("Coins", 1, 100f, new Vector2i(0, 0), false, 1, 0, 0, "", new(), 0, false);
         LegacyStorage.Load("teststore").PlaceItemsInto(inventory, true);
-        Assert.Equal(new[] { "Wood 20", "SwordIron 1", "Coins 50", "TrophyDeer 2" }, inventory.m_inventory.Select(i => $"{i.m_dropPrefab.name} {i.m_stack}"));
+        Assert.Equal(Stored, inventory.m_inventory.Select(i => $"{i.m_dropPrefab.name} {i.m_stack}"));
     }
 }
