@@ -15,9 +15,10 @@ public static class Program
 
     public static void Main(string[] args)
     {
+        var items = args[3..];
         StartLoader(args[0]);
-        StartWorld(args.Skip(3).ToArray());
-        StartLocalPlayer(args[1], args[2], args.Skip(3).ToArray());
+        StartWorld(items);
+        StartLocalPlayer(args[1], args[2], items);
         string line;
         while ((line = Console.ReadLine()) != null)
         {
