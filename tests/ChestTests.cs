@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Legacy;
 using UnityEngine;
@@ -50,7 +51,11 @@ public class ChestTests : WorldTest
     public void StatusAndChestsAreFoundAfterARestart()
     {
         var chest = PlaceChest("restart");
+        LegacyStorage.StoreLegacy(new PlayerLegacy("removed", "Nobody", new()));
+        LegacyStatus.Save();
+        File.Delete(LegacyStorage.GetLegacyFilePath("removed"));
         Restart();
+        Assert.DoesNotContain("removed", LegacyStatus.s_legacyStatus.Keys);
         Assert.True(LegacyStatus.s_legacyStatus["restart"].m_chestSpawned);
         Assert.Contains(chest.m_uid, LegacyChest.s_legacyChests);
         Assert.Equal("restart", ZDOMan.instance.GetZDO(chest.m_uid).GetString(LegacyChest.s_legacyChestIDZDOTag));
@@ -61,7 +66,7 @@ public class ChestTests : WorldTest
     {
         var peer = new ZNetPeer(new ZRpc(new ZSocket("76561198000000099")), 7);
         ZNet.instance.AddPeer(peer);
-        Player.m_localPlayer = null;
+        Program.StartLocalPlayer("Astrid", "host", Items);
         foreach (var command in new[] { "LegacyPlaceAll", "LegacyChestList" })
             ZRoutedRpc.instance.HandleRoutedRPC(peer.m_uid, command);
         ZRoutedRpc.instance.HandleRoutedRPC(peer.m_uid, "LegacyReroll", "nobody");

@@ -53,6 +53,18 @@ public class RitualTests : WorldTest
     }
 
     [Fact]
+    public void PeerStoresOnlyItsOwnLegacy()
+    {
+        var peer = new ZNetPeer(new ZRpc(new ZSocket("store-peer")), 8);
+        ZNet.instance.AddPeer(peer);
+        foreach (var id in new[] { "store-other", "store-peer" })
+            ZRoutedRpc.instance.HandleRoutedRPC(peer.m_uid, "StoreLegacy", PlayerLegacy.Create(Program.CreatePlayer("Bjorn", id, Items)).Encode());
+        Assert.False(File.Exists(LegacyStorage.GetLegacyFilePath("store-other")));
+        Assert.Equal(4, LegacyStorage.Load("store-peer").GetItems().Count);
+        Assert.Equal(new object[] { false, true }, peer.m_rpc.m_sent.Where(sent => sent.Method == "StoreLegacyResponse").Select(sent => sent.Parameters[0]));
+    }
+
+    [Fact]
     public void TestStoreKeepsThePlayersItemsAndPlaceItemsIntoGivesThemBack()
     {
         var player = Program.CreatePlayer("Sigrid", "teststore", Items);

@@ -31,7 +31,7 @@ namespace Legacy
             zdo.Type = ZDO.ObjectType.Default;
             zdo.Distant = true;
             zdo.m_prefab = LegacyChest.s_legacyChestPrefabName.GetStableHashCode();
-            zdo.m_rotation.Set(0, UnityEngine.Random.Range(-Mathf.PI, Mathf.PI), 0);
+            zdo.m_rotation.Set(0, UnityEngine.Random.Range(-180f, 180f), 0);
 
             zdo.Set(ZDOVars.s_items, legacy.EncodeIntoLegacyChestInventory().GetBase64());
             zdo.Set(LegacyChest.s_legacyChestIDZDOTag, legacy.GetIdentifier());

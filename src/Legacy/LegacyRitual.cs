@@ -54,7 +54,8 @@ namespace Legacy
 
                 if (trigger != null)
                 {
-                    trigger.gameObject.AddComponent<LegacyPortal>();
+                    if (trigger.gameObject.GetComponent<LegacyPortal>() == null)
+                        trigger.gameObject.AddComponent<LegacyPortal>();
                 }
                 else
                     Debug.Log("Failed to add LegacyPortal component to object " + LegacyRitual.legacyPortalPrefab.name);

@@ -82,10 +82,16 @@ namespace Legacy
                 return null;
             }
 
-            var num = reader.ReadInt32();
-            var array = reader.ReadBytes(num);
-
-            reader.Close();
+            byte[] array;
+            try
+            {
+                var num = reader.ReadInt32();
+                array = reader.ReadBytes(num);
+            }
+            finally
+            {
+                reader.Close();
+            }
 
             var pkg = new ZPackage(array);
         
@@ -114,6 +120,9 @@ namespace Legacy
                 var id = pkg.ReadString();
                 var spawned = pkg.ReadBool();
                 var opened = pkg.ReadBool();
+
+                if (!LegacyStatus.s_legacyStatus.ContainsKey(id))
+                    continue;
 
                 LegacyStatus.s_legacyStatus[id].m_chestSpawned = spawned;
                 LegacyStatus.s_legacyStatus[id].m_chestOpened = opened;

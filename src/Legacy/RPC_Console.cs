@@ -35,7 +35,7 @@ namespace Legacy
     }
     public static class Legacy_RPC_Console {
         public static bool IsAdminRPC(ZNetPeer peer) {
-            if (ZNet.instance.IsServer() && Player.m_localPlayer != null) {
+            if (ZNet.instance.IsServer() && Player.m_localPlayer != null && peer == null) {
                 return true;
             }
             return ZNet.instance.m_adminList != null && peer != null && peer.m_rpc != null && peer.m_rpc.GetSocket() != null && ZNet.instance.m_adminList.Contains(peer.m_rpc.GetSocket().GetHostName());
@@ -97,8 +97,12 @@ namespace Legacy
             ZNetPeer peer = ZNet.instance.GetPeer(sender);
             try {
                 PlayerLegacy l = PlayerLegacy.Decode(legacyPackage);
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "StoreLegacyResponse", true);
+                if (l.GetIdentifier() != (peer != null ? peer.m_rpc.GetSocket().GetHostName() : PlayerLegacy.GetIdentifier(Player.m_localPlayer))) {
+                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, "StoreLegacyResponse", false);
+                    return;
+                }
                 LegacyStorage.StoreLegacy(l);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "StoreLegacyResponse", true);
             } catch (Exception) {
                 ZRoutedRpc.instance.InvokeRoutedRPC(sender, "StoreLegacyResponse", false);
             }
@@ -189,9 +193,15 @@ namespace Legacy
                 Debug.Log("Couldn't find legacy file for player");
                 return null;
             }
-            int count = binaryReader.ReadInt32();
-            byte[] content = binaryReader.ReadBytes(count);
-            binaryReader.Close();
+            byte[] content;
+            try
+            {
+                int count = binaryReader.ReadInt32();
+                content = binaryReader.ReadBytes(count);
+            } finally
+            {
+                binaryReader.Close();
+            }
             return PlayerLegacy.Decode(new ZPackage(content));
         }
 
