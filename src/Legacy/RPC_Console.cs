@@ -28,8 +28,8 @@ namespace Legacy
             }, true);
             new Terminal.ConsoleCommand("legacy_reroll", "", delegate (Terminal.ConsoleEventArgs args)
             {
-                string args2 = string.Join(" ", (IEnumerable<string>)new ArraySegment<string>(args.Args, 1, args.Args.Length - 1));
-                ZRoutedRpc.instance.InvokeRoutedRPC("LegacyReroll", args2);
+                string identifier = string.Join(" ", (IEnumerable<string>)new ArraySegment<string>(args.Args, 1, args.Args.Length - 1));
+                ZRoutedRpc.instance.InvokeRoutedRPC("LegacyReroll", identifier);
             }, true);
         }
     }
@@ -45,7 +45,6 @@ namespace Legacy
             if (!ZNet.instance.IsServer()) {
                 return;
             }
-            ZNetPeer peer = ZNet.instance.GetPeer(sender);
             Player player = Player.GetPlayer(playerID);
             if (player != null) {
                 LegacyStorage.StoreLegacy(PlayerLegacy.Create(player));
@@ -62,9 +61,9 @@ namespace Legacy
                 return;
             }
             LegacyStatus.RefreshLegacyFiles();
-            List<PlayerLegacy> list = new List<PlayerLegacy>();
-            list.AddRange(LegacyStatus.s_legacyStatus.Values.Where((LegacyStatus ls) => !ls.m_chestSpawned).Select((LegacyStatus ls) => ls.m_legacy));
-            LegacyChestSpawner.PlaceAll(list);
+            List<PlayerLegacy> legacies = new List<PlayerLegacy>();
+            legacies.AddRange(LegacyStatus.s_legacyStatus.Values.Where((LegacyStatus ls) => !ls.m_chestSpawned).Select((LegacyStatus ls) => ls.m_legacy));
+            LegacyChestSpawner.PlaceAll(legacies);
         }
 
         public static void RPC_Reroll(long sender, string identifier) {
@@ -80,11 +79,11 @@ namespace Legacy
                 ZNet.instance.RemotePrint(peer?.m_rpc, "Could not find Legacy entry for " + identifier);
                 return;
             }
-            List<ZDO> list = LegacyChest.s_legacyChests.ConvertAll((ZDOID zdoid) => ZDOMan.instance.GetZDO(zdoid));
-            list.RemoveAll((ZDO z) => z == null);
-            foreach (ZDO item in list) {
-                if (item.GetString(LegacyChest.s_legacyChestIDZDOTag) == identifier) {
-                    ZDOMan.instance.m_destroySendList.Add(item.m_uid);
+            List<ZDO> chests = LegacyChest.s_legacyChests.ConvertAll((ZDOID zdoid) => ZDOMan.instance.GetZDO(zdoid));
+            chests.RemoveAll((ZDO z) => z == null);
+            foreach (ZDO chest in chests) {
+                if (chest.GetString(LegacyChest.s_legacyChestIDZDOTag) == identifier) {
+                    ZDOMan.instance.m_destroySendList.Add(chest.m_uid);
                 }
             }
             LegacyChestSpawner.Place(LegacyStatus.s_legacyStatus[identifier].m_legacy);
@@ -133,21 +132,20 @@ namespace Legacy
                 return;
             }
             LegacyStatus.RefreshLegacyFiles();
-            List<ZDO> list = LegacyChest.s_legacyChests.ConvertAll((ZDOID zdoid) => ZDOMan.instance.GetZDO(zdoid));
-            list.RemoveAll((ZDO z) => z == null);
-            list.RemoveAll((ZDO z) => !z.GetString(LegacyChest.s_legacyChestIDZDOTag, out _));
-            Dictionary<string, ZDO> dictionary = new Dictionary<string, ZDO>();
-            foreach (ZDO item in list) {
-                dictionary[item.GetString(LegacyChest.s_legacyChestIDZDOTag)] = item;
+            List<ZDO> chests = LegacyChest.s_legacyChests.ConvertAll((ZDOID zdoid) => ZDOMan.instance.GetZDO(zdoid));
+            chests.RemoveAll((ZDO z) => z == null);
+            chests.RemoveAll((ZDO z) => !z.GetString(LegacyChest.s_legacyChestIDZDOTag, out _));
+            Dictionary<string, ZDO> chestByOwner = new Dictionary<string, ZDO>();
+            foreach (ZDO chest in chests) {
+                chestByOwner[chest.GetString(LegacyChest.s_legacyChestIDZDOTag)] = chest;
             }
-            string text = "";
-            text = "================= Legacy Status  ================\n";
-            text += $"{LegacyStatus.s_legacyStatus.Count} Legacy entries in DB, {list.Count} Legacy chests in world\n---\n";
-            foreach (KeyValuePair<string, LegacyStatus> s_legacyStatu in LegacyStatus.s_legacyStatus) {
-                text = text + s_legacyStatu.Key + " (" + s_legacyStatu.Value.m_legacy.GetAncestorName() + ") :: " + (s_legacyStatu.Value.m_chestSpawned ? "<color=green>SPAWNED</color>" : "<color=red>NOT SPAWNED</color>");
-                if (s_legacyStatu.Value.m_chestSpawned) {
-                    text = text + " :: " + (s_legacyStatu.Value.m_chestOpened ? "<color=green>OPENED</color>" : "<color=red>UNOPENED</color>");
-                    text = text + " :: " + (dictionary.ContainsKey(s_legacyStatu.Key) ? dictionary[s_legacyStatu.Key].GetPosition().ToString() : "<not present>");
+            string text = "================= Legacy Status  ================\n";
+            text += $"{LegacyStatus.s_legacyStatus.Count} Legacy entries in DB, {chests.Count} Legacy chests in world\n---\n";
+            foreach (KeyValuePair<string, LegacyStatus> entry in LegacyStatus.s_legacyStatus) {
+                text = text + entry.Key + " (" + entry.Value.m_legacy.GetAncestorName() + ") :: " + (entry.Value.m_chestSpawned ? "<color=green>SPAWNED</color>" : "<color=red>NOT SPAWNED</color>");
+                if (entry.Value.m_chestSpawned) {
+                    text = text + " :: " + (entry.Value.m_chestOpened ? "<color=green>OPENED</color>" : "<color=red>UNOPENED</color>");
+                    text = text + " :: " + (chestByOwner.ContainsKey(entry.Key) ? chestByOwner[entry.Key].GetPosition().ToString() : "<not present>");
                 }
                 text += "\n";
             }
@@ -207,15 +205,15 @@ namespace Legacy
 
         public static List<PlayerLegacy> LoadAll()
         {
-            List<PlayerLegacy> list = new List<PlayerLegacy>();
+            List<PlayerLegacy> legacies = new List<PlayerLegacy>();
             DirectoryInfo directoryInfo = new DirectoryInfo(GetLegacyFolder());
             FileInfo[] files = directoryInfo.GetFiles("*.legacy");
             foreach (FileInfo fileInfo in files)
             {
-                list.Add(Load(fileInfo.Name.Substring(0, fileInfo.Name.Length - 7)));
+                legacies.Add(Load(fileInfo.Name.Substring(0, fileInfo.Name.Length - 7)));
             }
-            list.RemoveAll((PlayerLegacy x) => x == null);
-            return list;
+            legacies.RemoveAll((PlayerLegacy x) => x == null);
+            return legacies;
         }
 
         public static void Init()
@@ -246,11 +244,10 @@ namespace Legacy
                 return null;
             }
             ZNet.PlayerInfo playerInfo = ZNet.instance.GetPlayerList().Find((ZNet.PlayerInfo pi) => pi.m_characterID == p.GetZDOID());
-            string m_host = playerInfo.m_host;
-            return Load(m_host);
+            return Load(playerInfo.m_host);
         }
     }
-    [BepInPlugin("lorbeto.legacy", "Legacy", "0.0.5")]
+    [BepInPlugin(ModGuid, ModName, ModVer)]
     public class Mod : BaseUnityPlugin
     {
         private const string AuthorName = "ValviLia";
@@ -286,7 +283,7 @@ namespace Legacy
             _configLocked = SyncedConfig("General", "Force Server Config", true, "Force Server Config");
             configSync.AddLockingConfigEntry(_configLocked);
             SetupWatcher();
-            _harmony = new Harmony("lorbeto.legacy");
+            _harmony = new Harmony(ModGuid);
             _harmony.PatchAll();
             LegacyStorage.Init();
         }
