@@ -80,11 +80,11 @@ namespace Legacy
 
         private void OnTriggerEnter(Collider collider)
         {
-            var legacy = collider.GetComponent<Player>();
+            var player = collider.GetComponent<Player>();
 
-            if (legacy && Player.m_localPlayer == legacy)
+            if (player && Player.m_localPlayer == player)
             {
-                LegacyRitual.RunRitual(legacy);
+                LegacyRitual.RunRitual(player);
             }
         }
     }

@@ -251,12 +251,12 @@ namespace Legacy
         public static bool Prefix(Container __instance, ref string __result)
         {
             if (__instance.m_nview.IsValid() &&
-                __instance.m_nview.GetZDO().GetString(LegacyChest.s_legacyChestIDZDOTag, out var m_legacyChestIDZDOTagVal) &&
-                __instance.m_nview.GetZDO().GetString(LegacyChest.s_legacyChestNameZDOTag, out var m_legacyChestNameZDOTagVal))
+                __instance.m_nview.GetZDO().GetString(LegacyChest.s_legacyChestIDZDOTag, out var ownerID) &&
+                __instance.m_nview.GetZDO().GetString(LegacyChest.s_legacyChestNameZDOTag, out var ancestorName))
             {
-                var hoverText = "<color=orange><b>" + __instance.m_name + "</b> (" + m_legacyChestNameZDOTagVal + ")</color>";
+                var hoverText = "<color=orange><b>" + __instance.m_name + "</b> (" + ancestorName + ")</color>";
 
-                if (PlayerLegacy.GetIdentifier(Player.m_localPlayer) == m_legacyChestIDZDOTagVal)
+                if (PlayerLegacy.GetIdentifier(Player.m_localPlayer) == ownerID)
                 {
                     hoverText += "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open";
                 }
@@ -280,9 +280,9 @@ namespace Legacy
                 return true;
             }
 
-            if (__instance.m_nview.IsValid() && __instance.m_nview.GetZDO().GetString(LegacyChest.s_legacyChestIDZDOTag, out var m_legacyChestIDZDOTagVal))
+            if (__instance.m_nview.IsValid() && __instance.m_nview.GetZDO().GetString(LegacyChest.s_legacyChestIDZDOTag, out var ownerID))
             {
-                if (PlayerLegacy.GetIdentifier(Player.m_localPlayer) == m_legacyChestIDZDOTagVal || Player.m_localPlayer.InGodMode())
+                if (PlayerLegacy.GetIdentifier(Player.m_localPlayer) == ownerID || Player.m_localPlayer.InGodMode())
                 {
                     __instance.m_nview.InvokeRPC("RequestOpen", new object[]
                     {
@@ -316,7 +316,7 @@ namespace Legacy
             {
                 if (__instance.m_inventory.NrOfItems() == 0)
                 {
-                    if (__instance.m_nview.GetZDO().GetString(LegacyChest.s_legacyChestIDZDOTag, out var m_legacyChestIDZDOTagVal))
+                    if (__instance.m_nview.GetZDO().GetString(LegacyChest.s_legacyChestIDZDOTag, out _))
                     {
                         var prefab = ZNetScene.instance.GetPrefab(LegacyChest.s_destroyFXPrefabName);
 
