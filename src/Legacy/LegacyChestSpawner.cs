@@ -45,22 +45,22 @@ namespace Legacy
 
         public static PlayerLegacy FilterLegacy(PlayerLegacy legacy)
         {
-            var matLegacy = new PlayerLegacy(legacy).GetItems();
-            var filteredLegacy = new List<Tuple<string, ItemDrop.ItemData.ItemType, ItemDrop.ItemData>>();
+            var items = new PlayerLegacy(legacy).GetItems();
+            var filteredItems = new List<Tuple<string, ItemDrop.ItemData.ItemType, ItemDrop.ItemData>>();
 
-            ShuffleClass.Shuffle(matLegacy, false);
+            ShuffleClass.Shuffle(items, false);
 
             // add N positions where we take every item type into account
-            var guaranteedItemCount = Math.Min(c_guaranteedItemCount, matLegacy.Count);
+            var guaranteedItemCount = Math.Min(c_guaranteedItemCount, items.Count);
 
             for (var i = 0; i < guaranteedItemCount; ++i)
             {
-                filteredLegacy.Add(matLegacy[i]);
+                filteredItems.Add(items[i]);
             }
 
-            matLegacy.RemoveRange(0, guaranteedItemCount);
+            items.RemoveRange(0, guaranteedItemCount);
 
-            foreach (var (name, type, item) in matLegacy)
+            foreach (var (name, type, item) in items)
             {
                 var dropChance = (type switch
                 {
@@ -100,11 +100,11 @@ namespace Legacy
                 {
                     var newItem = item.Clone();
                     newItem.m_stack = newStackSize;
-                    filteredLegacy.Add(Tuple.Create(name, type, newItem));
+                    filteredItems.Add(Tuple.Create(name, type, newItem));
                 }
             }
 
-            return new PlayerLegacy(legacy.GetIdentifier(), legacy.GetAncestorName(), filteredLegacy);
+            return new PlayerLegacy(legacy.GetIdentifier(), legacy.GetAncestorName(), filteredItems);
         }
 
         public static bool ValidateLocation(Heightmap.Biome biome, Vector3 groundPos, Vector3 normal, PlayerLegacy legacy)

@@ -85,17 +85,15 @@ namespace Legacy
             byte[] array;
             try
             {
-                var num = reader.ReadInt32();
-                array = reader.ReadBytes(num);
+                var count = reader.ReadInt32();
+                array = reader.ReadBytes(count);
             }
             finally
             {
                 reader.Close();
             }
 
-            var pkg = new ZPackage(array);
-        
-            return pkg;
+            return new ZPackage(array);
         }
 
         public static void Load()
